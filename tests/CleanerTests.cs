@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using DclComCleaner.ComFixer;
 using Microsoft.Win32;
@@ -57,6 +58,21 @@ namespace DclComCleaner.Tests {
             Assert.Contains("CleaningFinished", output);
             foreach (var expected in new[] { "Task-2:", "Task-1:", "Task0:", "CleaningFinished" })
                 Assert.Contains(expected, log);
+        }
+
+        [Theory]
+        [InlineData("True", 1)]
+        [InlineData("False", 2)]
+        public void DebugStopsTheChunkAtTheFirstFailedDelete(string debug, int failures) {
+            // Under HKLM\SOFTWARE\Classes\CLSID these names pass Mono's 255-character key limit,
+            // so deleting them there throws.
+            foreach (var letter in "ab")
+                using (var key = Registry.ClassesRoot.CreateSubKey($@"CLSID\{{{new string(letter, 240)}}}"))
+                    key.SetValue(string.Empty, "DclConfig.Settings");
+
+            var (_, log) = Run(settings: ("Debug", debug));
+
+            Assert.Equal(failures, Regex.Matches(log, "cannot be greater than 255 characters").Count);
         }
 
         [Fact]

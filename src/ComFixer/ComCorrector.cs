@@ -49,6 +49,7 @@ namespace DclComCleaner.ComFixer {
 
         public ComCorrector(CorrectorArguments args) {
             _args = args;
+            Debug = args.DebugEnabled;
             Log[TechInfo] = new ConcurrentBag<string>();
             Log[TechInfo].Add("CorrectorCreated");
         }
