@@ -48,6 +48,9 @@ namespace DclComCleaner.Tests {
             AddClsid("notaguid", "DclConfig.Settings");
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Classes\Monitor_Main").Close();
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Classes\Excel.Application").Close();
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Classes\DclConfig.Settings").Close();
+            Registry.ClassesRoot.CreateSubKey("DclConfig.Settings").Close();
+            Registry.ClassesRoot.CreateSubKey("PriledorEdm.Doc").Close();
 
             var (output, log) = Run();
 
@@ -55,6 +58,9 @@ namespace DclComCleaner.Tests {
                 Assert.Equal(new[] { "notaguid", "{x1}", "{x2}" }, ClsidNames(root, path));
             Assert.False(Exists(Registry.LocalMachine, @"SOFTWARE\Classes\Monitor_Main"));
             Assert.True(Exists(Registry.LocalMachine, @"SOFTWARE\Classes\Excel.Application"));
+            Assert.False(Exists(Registry.LocalMachine, @"SOFTWARE\Classes\DclConfig.Settings"));
+            Assert.False(Exists(Registry.ClassesRoot, "DclConfig.Settings"));
+            Assert.False(Exists(Registry.ClassesRoot, "PriledorEdm.Doc"));
             Assert.Contains("CleaningFinished", output);
             foreach (var expected in new[] { "Task-2:", "Task-1:", "Task0:", "CleaningFinished" })
                 Assert.Contains(expected, log);

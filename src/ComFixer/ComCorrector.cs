@@ -71,11 +71,10 @@ namespace DclComCleaner.ComFixer {
             using (RegistryKey classesRoot = Registry.ClassesRoot) {
                 foreach (var subKeyName in keys) {
                     j++;
-                    // The || skips the ClassesRoot delete when the LocalMachine delete succeeds;
-                    // because missing keys are not an error, a name counts as fixed when either
-                    // call returns true.
+                    // The | runs both deletes; because missing keys are not an error, a name counts
+                    // as fixed when either call returns true.
                     if (DeleteSubKey(localMachine, Path.Combine(LocalMachineClassesSubKey, subKeyName), nameof(Registry.LocalMachine))
-                        || DeleteSubKey(classesRoot, subKeyName, nameof(Registry.ClassesRoot)))
+                        | DeleteSubKey(classesRoot, subKeyName, nameof(Registry.ClassesRoot)))
                         i++;
                 }
                 WriteToLog(InstalledComs, $"Installed Coms operated:{j}, fixed:{i}, total:{keys.Length}");
