@@ -123,6 +123,10 @@ namespace DclComCleaner.ComFixer {
                  .ToDictionary(k => k.Key, x => x.Select(v => v.Value).ToList());
                 WriteToLog(TechInfo, $"SeparatedChunks:{chunks.Count}");
                 ConcurrentDictionary<int, string> dict = new ConcurrentDictionary<int, string>();
+                // The InstalledComs slot must exist before any chunk task calls Update, which
+                // reads dict[InstalledComs] directly.
+                dict[InstalledComs] = string.Empty;
+                Log[InstalledComs] = new ConcurrentBag<string>();
                 foreach (var chunk in chunks) {
                     // Each progress slot and log bag is created before its task starts, because
                     // the tasks write to them straight away.
@@ -130,10 +134,6 @@ namespace DclComCleaner.ComFixer {
                     Log[chunk.Key] = new ConcurrentBag<string>();
                     tasks.Add(Task.Run(() => Delete(chunk.Value, filterItems, chunk.Key, dict)));
                 }
-                // The InstalledComs slot must exist before any chunk task calls Update, which
-                // reads dict[InstalledComs] directly.
-                dict[InstalledComs] = string.Empty;
-                Log[InstalledComs] = new ConcurrentBag<string>();
                 var task4 = Task.Run(() => {
                     var dirtys = CollectNamesFromRegistry();
                     // CollectNamesFromRegistry returns null when no prefixes are selected;
