@@ -14,8 +14,8 @@ using Xunit;
 namespace DclComCleaner.Tests {
     /// <summary>
     /// Starts the built DclComCleaner.exe under mono, as a user does, with a config file and a
-    /// registry of the test's own. Mono reads MONO_REGISTRY_PATH once a process, so the folder is
-    /// this run's own and every test empties it first.
+    /// registry of the test's own. Mono reads MONO_REGISTRY_PATH once a process, so the tests share
+    /// one folder of their own, never Mono's default, and every test empties it first.
     /// </summary>
     public class CleanerTests : IDisposable {
         static readonly string Root = Path.Combine(Path.GetTempPath(), "DclComCleanerTests");
