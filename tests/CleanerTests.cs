@@ -71,7 +71,7 @@ namespace DclComCleaner.Tests {
         [InlineData("False", 2)]
         public void DebugStopsTheChunkAtTheFirstFailedDelete(string debug, int failures) {
             // Under HKLM\SOFTWARE\Classes\CLSID these names pass Mono's 255-character key limit,
-            // so deleting them there throws.
+            // so deleting them there throws, and neither counts as fixed.
             foreach (var letter in "ab")
                 using (var key = Registry.ClassesRoot.CreateSubKey($@"CLSID\{{{new string(letter, 240)}}}"))
                     key.SetValue(string.Empty, "DclConfig.Settings");
@@ -79,6 +79,7 @@ namespace DclComCleaner.Tests {
             var (_, log) = Run(settings: ("Debug", debug));
 
             Assert.Equal(failures, Regex.Matches(log, "cannot be greater than 255 characters").Count);
+            Assert.Contains("Task(0):fixed 0", log);
         }
 
         [Fact]

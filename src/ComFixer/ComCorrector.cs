@@ -190,7 +190,6 @@ namespace DclComCleaner.ComFixer {
                     // item that matches.
                     dict[chunkNum] = $"{(++j)}/{total}/fixed {operated}";
                     if (CheckKeyExistance(key, subkeyName, filterFunc, specKey)) {
-                        dict[chunkNum] = $"{j}/{total}/fixed {++operated}";
                         string deletingNameHKCUSoftware = Path.Combine(LocalMachineGuidsSubKey, subkeyName);
                         string deletingNameHKCR = Path.Combine(ClassesRootGuidsSubKey, subkeyName);
                         if (j % 200 == 0)
@@ -202,6 +201,7 @@ namespace DclComCleaner.ComFixer {
                             Registry.LocalMachine.DeleteSubKeyTree(deletingNameHKCUSoftware, false);
                             WriteToLog(chunkNum, $"FixingClassesRoot:{deletingNameHKCR}");
                             Registry.ClassesRoot.DeleteSubKeyTree(deletingNameHKCR, false);
+                            dict[chunkNum] = $"{j}/{total}/fixed {++operated}";
                         }
                         catch (Exception exc) {
                             WriteErrorToLog(chunkNum, exc);
