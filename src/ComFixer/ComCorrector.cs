@@ -94,17 +94,17 @@ namespace DclComCleaner.ComFixer {
         }
 
         private string[] GetCsIdItems() {
-            string[] localMachineSubKeyNames = null;
+            string[] csIdItems = null;
             using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(ClassesRootGuidsSubKey)) {
-                localMachineSubKeyNames = key.GetSubKeyNames();
+                csIdItems = key.GetSubKeyNames();
             }
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(LocalMachineGuidsSubKey)) {
                 // Union already drops duplicates, so Distinct changes nothing; names present under
                 // either root are checked once.
-                localMachineSubKeyNames = localMachineSubKeyNames.Union(key.GetSubKeyNames()).Distinct().ToArray();
+                csIdItems = csIdItems.Union(key.GetSubKeyNames()).Distinct().ToArray();
             }
             WriteToLog(TechInfo, "CollectedCsIdItems");
-            return localMachineSubKeyNames;
+            return csIdItems;
         }
 
         private async Task GenerateDeleteTaskAsync() {
@@ -190,15 +190,15 @@ namespace DclComCleaner.ComFixer {
                     // item that matches.
                     dict[chunkNum] = $"{(++j)}/{total}/fixed {operated}";
                     if (CheckKeyExistance(key, subkeyName, filterFunc, specKey)) {
-                        string deletingNameHKCUSoftware = Path.Combine(LocalMachineGuidsSubKey, subkeyName);
+                        string deletingNameHKLMSoftware = Path.Combine(LocalMachineGuidsSubKey, subkeyName);
                         string deletingNameHKCR = Path.Combine(ClassesRootGuidsSubKey, subkeyName);
                         if (j % 200 == 0)
                             Update(dict);
                         try {
-                            WriteToLog(chunkNum, $"FixingLclMachine:{deletingNameHKCUSoftware}");
+                            WriteToLog(chunkNum, $"FixingLclMachine:{deletingNameHKLMSoftware}");
                             // Both deletions ignore missing keys; with Debug set, the first
                             // failure stops this chunk.
-                            Registry.LocalMachine.DeleteSubKeyTree(deletingNameHKCUSoftware, false);
+                            Registry.LocalMachine.DeleteSubKeyTree(deletingNameHKLMSoftware, false);
                             WriteToLog(chunkNum, $"FixingClassesRoot:{deletingNameHKCR}");
                             Registry.ClassesRoot.DeleteSubKeyTree(deletingNameHKCR, false);
                             dict[chunkNum] = $"{j}/{total}/fixed {++operated}";
