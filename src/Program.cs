@@ -50,9 +50,8 @@ namespace DclComCleaner {
         static CorrectorArguments ReadArgs() {
             // The parse result is ignored, so an unparsable FixContext leaves ctx at None and
             // StartFix returns without cleaning.
-            var parsed = Enum.TryParse(Properties.Settings.Default.FixContext, out FixContext ctx);
-            var args = new CorrectorArguments(ctx) { DebugEnabled = Properties.Settings.Default.Debug };
-            return args;
+            Enum.TryParse(Properties.Settings.Default.FixContext, out FixContext ctx);
+            return new CorrectorArguments(ctx) { DebugEnabled = Properties.Settings.Default.Debug };
         }
     }
 }

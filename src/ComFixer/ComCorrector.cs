@@ -134,7 +134,7 @@ namespace DclComCleaner.ComFixer {
                     Log[chunk.Key] = new ConcurrentBag<string>();
                     tasks.Add(Task.Run(() => Delete(chunk.Value, filterItems, chunk.Key, dict)));
                 }
-                var task4 = Task.Run(() => {
+                tasks.Add(Task.Run(() => {
                     var dirtys = CollectNamesFromRegistry();
                     // CollectNamesFromRegistry returns null when no prefixes are selected;
                     // StartFix rejects None before this point, so that case is not reached here.
@@ -143,8 +143,7 @@ namespace DclComCleaner.ComFixer {
                         return;
                     }
                     DeleteInstalledComRecords(dirtys);
-                });
-                tasks.Add(task4);
+                }));
                 Task.WaitAll(tasks.ToArray());
                 Log[TechInfo].Add(string.Join(Environment.NewLine, dict.Select(x => $"Task({x.Key}):{x.Value}")));
             });
@@ -248,8 +247,7 @@ namespace DclComCleaner.ComFixer {
 
         private HashSet<string> CollectPrefixes() {
             var result = new HashSet<string>();
-            foreach (var item in Enum.GetValues(typeof(SearchContext))) {
-                SearchContext cur = (SearchContext)item;
+            foreach (SearchContext cur in Enum.GetValues(typeof(SearchContext))) {
                 // All (1) is not a flag combination, so it is handled explicitly; None has value
                 // 0, and HasFlag(None) is always true, but None has no prefix entry.
                 if (_args.SearchComs == SearchContext.All || _args.SearchComs.HasFlag(cur)) {
@@ -274,8 +272,7 @@ namespace DclComCleaner.ComFixer {
             // Returns null when no prefix was collected, and callers must handle that.
             if (exp == null) return null;
             var filterLambda = Expression.Lambda<Func<string, bool>>(exp, param);
-            var filterFunc = filterLambda.Compile();
-            return filterFunc;
+            return filterLambda.Compile();
         }
     }
 }
